@@ -20,10 +20,10 @@ namespace SysaVo
         Texture2D t; 
 	    Texture2D tt;
         private string deletepath;
-        private string urltoken = "http://203.0.113.10/interface.php/V1/Service/checkApp";
-        private string urlRequestMd5 = "http://203.0.113.10/interface.php/V1/Check/getId";
-        private string urlRequestFile = "http://203.0.113.10/interface.php/V1/Check/findFile";
-        private string urladd = "http://203.0.113.10/interface.php/V1/SavePhotos/saveAvatar";
+        public string urltoken = "http://203.0.113.10/interface.php/V1/Service/checkApp";
+        public string urlRequestMd5 = "http://203.0.113.10/interface.php/V1/Check/getId";
+        public string urlRequestFile = "http://203.0.113.10/interface.php/V1/Check/findFile";
+        public string urladd = "http://203.0.113.10/interface.php/V1/SavePhotos/saveAvatar";
         public static string jsonBackInfo = "0";
         private string dpath = "";
         private bool iscloud = false;
