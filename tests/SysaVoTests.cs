@@ -194,7 +194,7 @@ public class SysaVoTests : IDisposable
         Scene.Build(Serve(("1002", picture)), "key", "secret", picture, new string[0], useColor32);
         Assert.True(Run(() => Count("hook onFoundMarker 1002") == 1));
         foreach (string hook in new[] { "beginCloudRecognition", "recognitionedNoDownload", "downloadNoLoading", "loadEnd" })
-            Assert.Contains("hook " + hook + "\n", screen.ToString());
+            Assert.Equal(1, Count("hook " + hook));
         Assert.True(File.Exists(Path.Combine(Cache, "1002", "1002.dat")));
         Assert.NotNull(GameObject.Find("MarkerScene1002"));
         string info = useColor32 ? "{\"name\":\"1002\"}" : "";
