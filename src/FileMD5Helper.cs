@@ -23,7 +23,9 @@ namespace SysaVo
                 return string.Empty;
 
             // 计算结果数组
-            byte[] hashBytes = new MD5CryptoServiceProvider().ComputeHash(fileBytesArr);
+            byte[] hashBytes;
+            using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
+                hashBytes = md5.ComputeHash(fileBytesArr);
 
             // 返回时，使用大写
             return byteArrayToString(hashBytes);

@@ -20,10 +20,10 @@ namespace SysaVo
         Texture2D t; 
 	    Texture2D tt;
         private string deletepath;
-        public string urltoken = "http://203.0.113.10/interface.php/V1/Service/checkApp";
-        public string urlRequestMd5 = "http://203.0.113.10/interface.php/V1/Check/getId";
-        public string urlRequestFile = "http://203.0.113.10/interface.php/V1/Check/findFile";
-        public string urladd = "http://203.0.113.10/interface.php/V1/SavePhotos/saveAvatar";
+        public string urltoken = "https://203.0.113.10/interface.php/V1/Service/checkApp";
+        public string urlRequestMd5 = "https://203.0.113.10/interface.php/V1/Check/getId";
+        public string urlRequestFile = "https://203.0.113.10/interface.php/V1/Check/findFile";
+        public string urladd = "https://203.0.113.10/interface.php/V1/SavePhotos/saveAvatar";
         public static string jsonBackInfo = "0";
         private string dpath = "";
         private bool iscloud = false;
@@ -219,7 +219,7 @@ namespace SysaVo
         /// </summary>
         IEnumerator CheckUpdateMarker(string id, string dir,string isname)
         {
-            string idName="";
+            string idName=isname;
             bool loaded = true;
 
             WWWForm md5form = new WWWForm();
@@ -293,14 +293,12 @@ namespace SysaVo
                                     if (string.IsNullOrEmpty(test3.error) && test3.isDone)
                                     {
                                         File.WriteAllBytes(Path.Combine(dir, info.filename), test3.bytes);
-                                        idName = info.filename;
                                         Debug.Log(info.filename);
                                         if (   info.filename.Substring(info.filename .Length - 4, 4) == ".dat") {
                                             idName = info.filename.Substring(0, info.filename.Length - 4);
                                         }
                             	        Debug.Log(info.filename + "downlo ad ok!");
                                         loaded = true;
-                                        break;
                                     }
                                     else
                                     {
@@ -345,6 +343,7 @@ namespace SysaVo
             if (!TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._useColor32) {
                 savePicture();
                 byte[] bytes =tt.EncodeToJPG();//读出图片数据        
+                iscloud = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);  
                 form.AddBinaryData("color", bytes, "test.jpg", "image/jpg");
@@ -428,6 +427,7 @@ namespace SysaVo
             {
                 savePicture();
                 byte[] bytes = tt.EncodeToJPG(); //读出图片数据        
+                iscloud = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);
                 form.AddBinaryData("color", bytes, null, "multipart/form-data");
@@ -522,6 +522,7 @@ namespace SysaVo
         /// 截屏
         /// </summary>
         public void savePicture(){
+            if (t != null) Destroy(t);
             t = new Texture2D(TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoWidth0, TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoHeight0, TextureFormat.RGBA32, false);
             t.anisoLevel = 9;
             t.wrapMode = TextureWrapMode.Repeat;
@@ -532,6 +533,7 @@ namespace SysaVo
 		    Texture2D  scaledTexture = ScaleTexture(t,320, 240);
 		    int width = scaledTexture.width;
 		    int height = scaledTexture.height;
+		    if (tt != null) Destroy(tt);
 		    tt = new Texture2D(width, height);
 		
 		    for (int y = 0; y < height; y++) {
@@ -539,6 +541,7 @@ namespace SysaVo
 		    }
 		
 		    tt.Apply ();
+		    Destroy(scaledTexture);
         }
 
         Texture2D ScaleTexture(Texture2D source, int targetWidth, int targetHeight)

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using DWSingleAR;
 using Microsoft.AspNetCore.Builder;
 using StbImageWriteSharp;
@@ -23,6 +25,8 @@ public class SysaVoTests : IDisposable
     readonly TextWriter console = Console.Out;
     readonly string camera;
     WebApplication server;
+    TimeSpan uploadTime = TimeSpan.Zero;
+    int uploading, mostUploading;
 
     public SysaVoTests()
     {
@@ -66,7 +70,8 @@ public class SysaVoTests : IDisposable
     void Show(string picture) => File.WriteAllBytes(camera, File.ReadAllBytes(picture));
 
     /// <summary>
-    /// Starts the service stand-in on a free port with one app, "key secret", and the given markers.
+    /// Starts the service stand-in on a free port with one app, "key secret", and the given markers. Each upload
+    /// takes uploadTime at least; mostUploading counts the most uploads at once.
     /// </summary>
     string Serve(params (string id, string picture)[] markers)
     {
@@ -79,6 +84,18 @@ public class SysaVoTests : IDisposable
             File.WriteAllText(Path.Combine(data, "markers", id + ".json"), "{\"name\":\"" + id + "\"}");
         }
         server = CloudServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--data", data, "--Logging:LogLevel:Default=None" });
+        server.Use(async (context, next) =>
+        {
+            if (!context.Request.Path.Value.EndsWith("saveAvatar"))
+            {
+                await next();
+                return;
+            }
+            mostUploading = Math.Max(mostUploading, Interlocked.Increment(ref uploading));
+            await Task.Delay(uploadTime);
+            await next();
+            Interlocked.Decrement(ref uploading);
+        });
         server.StartAsync().Wait();
         return server.Urls.First();
     }
@@ -161,13 +178,23 @@ public class SysaVoTests : IDisposable
         Assert.True(Run(() => Markers().Any(marker => marker.Tag == "1001" && marker.UID != -1)));
     }
 
-    [Fact]
-    public void PresetMarkerIsDownloadedLoadedAndReady()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PresetMarkerIsDownloadedLoadedAndReady(bool alreadyCached)
     {
-        string picture = Picture("1001.png", TopWhite);
-        var script = Scene.Build(Serve(("1001", picture)), "key", "secret", camera, new[] { "1001" }, false);
+        string url = Serve(("1001", Picture("1001.png", TopWhite))), files = Path.Combine(dir, "server", "markers", "1001");
+        File.WriteAllText(Path.Combine(files, "1001.fset"), "features");
+        var script = Scene.Build(url, "key", "secret", camera, new[] { "1001" }, false);
+        if (alreadyCached)
+        {
+            Application.Frame();
+            foreach (string file in Directory.GetFiles(files))
+                File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(Cache, "1001")).FullName, Path.GetFileName(file)));
+        }
         Assert.True(Run(() => Count("hook onFirstFoundMarker 1001") == 1));
-        Assert.Equal(FileMD5Helper.GenerateFileMD5Upper(picture), FileMD5Helper.GenerateFileMD5Upper(Path.Combine(Cache, "1001", "1001.dat")));
+        foreach (string file in Directory.GetFiles(files))
+            Assert.Equal(FileMD5Helper.GenerateFileMD5Upper(file), FileMD5Helper.GenerateFileMD5Upper(Path.Combine(Cache, "1001", Path.GetFileName(file))));
         var marker = Assert.Single(Markers());
         Assert.Equal("1001", marker.Tag);
         Assert.NotEqual(-1, marker.UID);
@@ -203,11 +230,13 @@ public class SysaVoTests : IDisposable
     }
 
     [Fact]
-    public void PictureOfNoMarkerLoadsNothingAndRecognitionGoesOn()
+    public void PictureOfNoMarkerLoadsNothingAndRecognitionGoesOnOneUploadAtATime()
     {
+        uploadTime = TimeSpan.FromSeconds(3);
         Scene.Build(Serve(("1002", Picture("1002.png", TopWhite))), "key", "secret", camera, new string[0], false);
         Assert.True(Run(() => Count("hook beginCloudRecognition") == 2));
         Assert.Empty(Markers());
+        Assert.Equal(1, mostUploading);
     }
 
     [Fact]

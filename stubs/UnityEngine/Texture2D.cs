@@ -38,7 +38,7 @@ namespace UnityEngine
 
     public enum FilterMode { Point, Bilinear, Trilinear }
 
-    public class Texture2D
+    public class Texture2D : Object
     {
         readonly Color[] pixels;
         public int anisoLevel;
