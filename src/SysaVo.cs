@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Collections.Generic;
-using SysaVo;
 namespace SysaVo
 {
     public class SysaVo : MonoBehaviour
@@ -66,8 +65,8 @@ namespace SysaVo
 
         private void Start()
         {
-            TusdwControl = GameObject.Find("TW_ARControl").gameObject;
-            Sceneroot = GameObject.Find("TW_ARControl").gameObject;
+            TusdwControl = GameObject.Find("TW_ARControl");
+            Sceneroot = GameObject.Find("TW_ARControl");
             if (Application.platform == RuntimePlatform.Android)
             {
                 DeleteDirectory(Application.temporaryCachePath+ "/NFTMarkers");
@@ -197,8 +196,7 @@ namespace SysaVo
                     {
                         string infoname = finfo.Name;
                         if(infoname.Substring(infoname .Length - 4, 4) == ".dat") {
-                            string ax = infoname.Substring(0, infoname.Length - 4);
-                            idname = ax;
+                            idname = infoname.Substring(0, infoname.Length - 4);
                         }
 
                         if(listMarkState.ContainsKey(id))
@@ -340,7 +338,7 @@ namespace SysaVo
             string cdatname = "";
             bool cloudError = false;
 
-            if (!TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._useColor32) {
+            if (!TusdwControl.GetComponent<DWARController>()._useColor32) {
                 savePicture();
                 byte[] bytes =tt.EncodeToJPG();//读出图片数据        
                 iscloud = true;
@@ -423,7 +421,7 @@ namespace SysaVo
 
                 }
             }
-            if (!cloudError && TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._useColor32)
+            if (!cloudError && TusdwControl.GetComponent<DWARController>()._useColor32)
             {
                 savePicture();
                 byte[] bytes = tt.EncodeToJPG(); //读出图片数据        
@@ -523,12 +521,12 @@ namespace SysaVo
         /// </summary>
         public void savePicture(){
             if (t != null) Destroy(t);
-            t = new Texture2D(TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoWidth0, TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoHeight0, TextureFormat.RGBA32, false);
+            t = new Texture2D(TusdwControl.GetComponent<DWARController>()._videoWidth0, TusdwControl.GetComponent<DWARController>()._videoHeight0, TextureFormat.RGBA32, false);
             t.anisoLevel = 9;
             t.wrapMode = TextureWrapMode.Repeat;
             t.filterMode = FilterMode.Trilinear;
-            if (TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoColor32Array0.Length == 0) return;
-            t.SetPixels32(TusdwControl.GetComponent<global::DWSingleAR.DWARController>()._videoColor32Array0);
+            if (TusdwControl.GetComponent<DWARController>()._videoColor32Array0.Length == 0) return;
+            t.SetPixels32(TusdwControl.GetComponent<DWARController>()._videoColor32Array0);
             t.Apply();
 		    Texture2D  scaledTexture = ScaleTexture(t,320, 240);
 		    int width = scaledTexture.width;
@@ -547,13 +545,11 @@ namespace SysaVo
         Texture2D ScaleTexture(Texture2D source, int targetWidth, int targetHeight)
 	    {
             Texture2D result = new Texture2D(targetWidth, targetHeight, source.format, false);
-            float incX = (1.0f / (float)targetWidth) ;
-            float incY = (1.0f / (float)targetHeight) ;
             for (int y = 0; y < result.height; ++y)
             {
                 for (int x = 0; x < result.width; ++x)
                 {
-                    Color newColor = source.GetPixelBilinear((float)x / (float)result.width, (float)y / (float)result.height);
+                    Color newColor = source.GetPixelBilinear((float)x / result.width, (float)y / result.height);
                     result.SetPixel(x, y, newColor);
                 }
             }
@@ -659,7 +655,7 @@ namespace SysaVo
             DWARTrackedObject trackedObject = pivot.AddComponent<DWARTrackedObject>();
 
             
-            pivot.AddComponent(System.Type.GetType("DWController"));
+            pivot.AddComponent(Type.GetType("DWController"));
 
             // Assign the marker's Tag value to DWARTrackedObject's MarkerTag property
             trackedObject.MarkerTag = id;

@@ -85,7 +85,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public int layer;
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object")
         {
