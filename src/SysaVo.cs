@@ -16,8 +16,8 @@ namespace SysaVo
         private const int _NUM = 1;
         private GameObject TusdwControl;
         private GameObject Sceneroot ;
-        Texture2D t; 
-	    Texture2D tt;
+        Texture2D frameTexture; 
+	    Texture2D uploadTexture;
         private string deletepath;
         public string urltoken = "https://203.0.113.10/interface.php/V1/Service/checkApp";
         public string urlRequestMd5 = "https://203.0.113.10/interface.php/V1/Check/getId";
@@ -173,12 +173,12 @@ namespace SysaVo
                 path = Path.Combine(Application.temporaryCachePath, markerDir);
             }
         _markerFolderInfo = new DirectoryInfo(path);
-            foreach(string ids in presetMarkIds)
+            foreach(string presetId in presetMarkIds)
             {
-                DirectoryInfo checkDirec = new DirectoryInfo(Path.Combine(path, ids));
+                DirectoryInfo checkDirec = new DirectoryInfo(Path.Combine(path, presetId));
                 if(!checkDirec.Exists)
                 {
-                    _markerFolderInfo.CreateSubdirectory(ids);
+                    _markerFolderInfo.CreateSubdirectory(presetId);
                 }
             }
             DirectoryInfo[] dirs = _markerFolderInfo.GetDirectories();
@@ -286,11 +286,11 @@ namespace SysaVo
                                         Debug.Log(info.filename + "download failed!");
                                         continue;
                                     }
-                                    var test3 = new WWW(info.path);
-                                    yield return test3;
-                                    if (string.IsNullOrEmpty(test3.error) && test3.isDone)
+                                    var download = new WWW(info.path);
+                                    yield return download;
+                                    if (string.IsNullOrEmpty(download.error) && download.isDone)
                                     {
-                                        File.WriteAllBytes(Path.Combine(dir, info.filename), test3.bytes);
+                                        File.WriteAllBytes(Path.Combine(dir, info.filename), download.bytes);
                                         Debug.Log(info.filename);
                                         if (   info.filename.Substring(info.filename .Length - 4, 4) == ".dat") {
                                             idName = info.filename.Substring(0, info.filename.Length - 4);
@@ -340,7 +340,7 @@ namespace SysaVo
 
             if (!TusdwControl.GetComponent<DWARController>()._useColor32) {
                 savePicture();
-                byte[] bytes =tt.EncodeToJPG();//读出图片数据        
+                byte[] bytes =uploadTexture.EncodeToJPG();//读出图片数据        
                 iscloud = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);  
@@ -361,7 +361,7 @@ namespace SysaVo
                 {
                     cloudError = true;
                 }
-                else if (obj.id != "-1" && ids != obj.id)
+                else if (obj.id != "-1" && cloudMarkerId != obj.id)
                 {
                     if (Application.platform == RuntimePlatform.Android)
                     {
@@ -391,11 +391,11 @@ namespace SysaVo
                             Debug.Log(info.name + "download failed!");
                             continue;
                         }
-                        var test = new WWW(info.dat_path);
-                        yield return test;
-                        if (string.IsNullOrEmpty(test.error) && test.isDone)
+                        var download = new WWW(info.dat_path);
+                        yield return download;
+                        if (string.IsNullOrEmpty(download.error) && download.isDone)
                         {
-                            File.WriteAllBytes(Path.Combine(dpath, info.name), test.bytes);
+                            File.WriteAllBytes(Path.Combine(dpath, info.name), download.bytes);
                             if (  info.name.Substring(info.name .Length - 4, 4) == ".dat") {
                                  cdatname = info.name.Substring(0, info.name.Length - 4);
                             }
@@ -413,7 +413,7 @@ namespace SysaVo
                         {
                             downloadNoLoading();
                             AddMarker(dpath, cdatname, obj.id, "");
-                            ids = obj.id;
+                            cloudMarkerId = obj.id;
                             yield return new WaitForSeconds(restTime);
                         }
 
@@ -424,7 +424,7 @@ namespace SysaVo
             if (!cloudError && TusdwControl.GetComponent<DWARController>()._useColor32)
             {
                 savePicture();
-                byte[] bytes = tt.EncodeToJPG(); //读出图片数据        
+                byte[] bytes = uploadTexture.EncodeToJPG(); //读出图片数据        
                 iscloud = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);
@@ -452,7 +452,7 @@ namespace SysaVo
                     Debug.Log("error");
                     cloudError = true;
                 }
-                else if (obj.id != "-1" && ids != obj.id)
+                else if (obj.id != "-1" && cloudMarkerId != obj.id)
                 {
                     if (Application.platform == RuntimePlatform.Android)
                     {
@@ -481,11 +481,11 @@ namespace SysaVo
                             Debug.Log(info.name + "download failed!");
                             continue;
                         }
-                        var test3 = new WWW(info.dat_path);
-                        yield return test3;
-                        if (string.IsNullOrEmpty(test3.error) && test3.isDone)
+                        var download = new WWW(info.dat_path);
+                        yield return download;
+                        if (string.IsNullOrEmpty(download.error) && download.isDone)
                         {
-                            File.WriteAllBytes(Path.Combine(dpath, info.name), test3.bytes);
+                            File.WriteAllBytes(Path.Combine(dpath, info.name), download.bytes);
                             if (  info.name.Substring(info.name .Length - 4, 4) == ".dat") {
                                  cdatname = info.name.Substring(0, info.name.Length - 4);
                             }
@@ -503,7 +503,7 @@ namespace SysaVo
                         {
                             downloadNoLoading();
                             AddMarker(dpath, cdatname, obj.id, obj.resultinfo);
-                            ids = obj.id;
+                            cloudMarkerId = obj.id;
                             yield return new WaitForSeconds(restTime);
                         }
                     }
@@ -520,25 +520,25 @@ namespace SysaVo
         /// 截屏
         /// </summary>
         public void savePicture(){
-            if (t != null) Destroy(t);
-            t = new Texture2D(TusdwControl.GetComponent<DWARController>()._videoWidth0, TusdwControl.GetComponent<DWARController>()._videoHeight0, TextureFormat.RGBA32, false);
-            t.anisoLevel = 9;
-            t.wrapMode = TextureWrapMode.Repeat;
-            t.filterMode = FilterMode.Trilinear;
+            if (frameTexture != null) Destroy(frameTexture);
+            frameTexture = new Texture2D(TusdwControl.GetComponent<DWARController>()._videoWidth0, TusdwControl.GetComponent<DWARController>()._videoHeight0, TextureFormat.RGBA32, false);
+            frameTexture.anisoLevel = 9;
+            frameTexture.wrapMode = TextureWrapMode.Repeat;
+            frameTexture.filterMode = FilterMode.Trilinear;
             if (TusdwControl.GetComponent<DWARController>()._videoColor32Array0.Length == 0) return;
-            t.SetPixels32(TusdwControl.GetComponent<DWARController>()._videoColor32Array0);
-            t.Apply();
-		    Texture2D  scaledTexture = ScaleTexture(t,320, 240);
+            frameTexture.SetPixels32(TusdwControl.GetComponent<DWARController>()._videoColor32Array0);
+            frameTexture.Apply();
+		    Texture2D  scaledTexture = ScaleTexture(frameTexture,320, 240);
 		    int width = scaledTexture.width;
 		    int height = scaledTexture.height;
-		    if (tt != null) Destroy(tt);
-		    tt = new Texture2D(width, height);
+		    if (uploadTexture != null) Destroy(uploadTexture);
+		    uploadTexture = new Texture2D(width, height);
 		
 		    for (int y = 0; y < height; y++) {
-			    tt.SetPixels (0, y, width, 1, scaledTexture.GetPixels (0, height - y - 1, width, 1));
+			    uploadTexture.SetPixels (0, y, width, 1, scaledTexture.GetPixels (0, height - y - 1, width, 1));
 		    }
 		
-		    tt.Apply ();
+		    uploadTexture.Apply ();
 		    Destroy(scaledTexture);
         }
 
@@ -817,6 +817,6 @@ namespace SysaVo
             }
         }
         #endregion
-        string ids = "";
+        string cloudMarkerId = "";
     }
 }
