@@ -11,14 +11,14 @@ namespace SysaVo
          /// Returns an empty string when the file is missing, which callers must treat as "no
          /// checksum" rather than a match.
          /// </summary>
-         public static string GenerateFileMD5Upper(string url)
+         public static string GenerateFileMD5Upper(string filePath)
         {
             // 如果文件不存在，返回空
-            if (!File.Exists(url))
+            if (!File.Exists(filePath))
                 return string.Empty;
 
             // 读出文件字节数组
-            byte[] fileBytesArr = File.ReadAllBytes(url);
+            byte[] fileBytesArr = File.ReadAllBytes(filePath);
             if (fileBytesArr == null)
                 return string.Empty;
 

@@ -25,7 +25,7 @@ namespace SysaVo
         public string urladd = "https://203.0.113.10/interface.php/V1/SavePhotos/saveAvatar";
         public static string jsonBackInfo = "0";
         private string dpath = "";
-        private bool iscloud = false;
+        private bool cloudBlocked = false;
         private string token = "";
         private bool ifnewmarker = false;
         private bool isRun =false;
@@ -112,7 +112,7 @@ namespace SysaVo
 
             if (!string.IsNullOrEmpty(www.error))
             {
-                iscloud = true;
+                cloudBlocked = true;
                 Debug.Log("Net is wrong!!!");
                 showGUIErrorDialogContent = "Network error, please check again....";
                 showrect = true;
@@ -128,7 +128,7 @@ namespace SysaVo
                     if (obj.errorCode != "0")
                     {
                        
-                    iscloud = true;
+                    cloudBlocked = true;
                     showGUIErrorDialogContent = "AppKey and secert is error,please check again...";
                     showrect = true;
                     }
@@ -141,7 +141,7 @@ namespace SysaVo
                     isRun =  true;
                     Debug.Log("token received");
                     isStart = true;
-                    iscloud = false;
+                    cloudBlocked = false;
                     }
 
 
@@ -185,7 +185,7 @@ namespace SysaVo
             foreach (DirectoryInfo di in dirs)
             {
                 Debug.Log(di.Name);
-                string idname = "";
+                string datName = "";
                 string id = di.Name;
                 string dirpath = di.FullName;
                 DirectoryInfo directoryInfo = new DirectoryInfo(dirpath);
@@ -196,7 +196,7 @@ namespace SysaVo
                     {
                         string infoname = finfo.Name;
                         if(infoname.Substring(infoname .Length - 4, 4) == ".dat") {
-                            idname = infoname.Substring(0, infoname.Length - 4);
+                            datName = infoname.Substring(0, infoname.Length - 4);
                         }
 
                         if(listMarkState.ContainsKey(id))
@@ -208,16 +208,16 @@ namespace SysaVo
                     }
                 
                 }
-                StartCoroutine(CheckUpdateMarker(id, dirpath,idname));
+                StartCoroutine(CheckUpdateMarker(id, dirpath,datName));
             }
         }
 
         /// <summary>
         /// 检测是否远程有更新
         /// </summary>
-        IEnumerator CheckUpdateMarker(string id, string dir,string isname)
+        IEnumerator CheckUpdateMarker(string id, string dir,string localDatName)
         {
-            string idName=isname;
+            string datName=localDatName;
             bool loaded = true;
 
             WWWForm md5form = new WWWForm();
@@ -237,7 +237,7 @@ namespace SysaVo
             
                 if(md5ret.errorCode =="0" &&md5ret.id=="-1")
 	            {
-                    AddMarker(dir, isname, id,"");
+                    AddMarker(dir, localDatName, id,"");
                     TusdwControl.GetComponent <DWARController>().StopAR();
                     
                     TusdwControl.GetComponent <DWARController>().StartAR();
@@ -293,7 +293,7 @@ namespace SysaVo
                                         File.WriteAllBytes(Path.Combine(dir, info.filename), download.bytes);
                                         Debug.Log(info.filename);
                                         if (   info.filename.Substring(info.filename .Length - 4, 4) == ".dat") {
-                                            idName = info.filename.Substring(0, info.filename.Length - 4);
+                                            datName = info.filename.Substring(0, info.filename.Length - 4);
                                         }
                             	        Debug.Log(info.filename + "downlo ad ok!");
                                         loaded = true;
@@ -313,11 +313,11 @@ namespace SysaVo
             {
                 listMarkState[id] = true;
                 Debug.Log("gggggggggggggggggggggggggggggggggggggggggggg");
-                AddMarker(dir,idName, id,"");
+                AddMarker(dir,datName, id,"");
             }
             else
             {
-                iscloud = true;
+                cloudBlocked = true;
             }
 
             Debug.Log("end CheckUpdateMarker:" + id +"   "+DateTime.Now);
@@ -341,7 +341,7 @@ namespace SysaVo
             if (!TusdwControl.GetComponent<DWARController>()._useColor32) {
                 savePicture();
                 byte[] bytes =uploadTexture.EncodeToJPG();//读出图片数据        
-                iscloud = true;
+                cloudBlocked = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);  
                 form.AddBinaryData("color", bytes, "test.jpg", "image/jpg");
@@ -425,7 +425,7 @@ namespace SysaVo
             {
                 savePicture();
                 byte[] bytes = uploadTexture.EncodeToJPG(); //读出图片数据        
-                iscloud = true;
+                cloudBlocked = true;
                 WWWForm form = new WWWForm();
                 form.AddField("token", token);
                 form.AddBinaryData("color", bytes, null, "multipart/form-data");
@@ -512,7 +512,7 @@ namespace SysaVo
             }
         
             
-            iscloud = cloudError;
+            cloudBlocked = cloudError;
             yield return new WaitForSeconds(restTime);
             //上传图片和加载数据
         }
@@ -736,7 +736,7 @@ namespace SysaVo
         public virtual void loadEnd()
         {
         }
-        float i = 0;
+        float cloudCheckTime = 0;
         bool allInVisable = true;
         private bool isCheck = false;
         private void Update()
@@ -762,7 +762,7 @@ namespace SysaVo
                 }
             }
 
-            if (i >= 2)
+            if (cloudCheckTime >= 2)
             {
                 allInVisable = true;
                 Sceneroot.GetComponent<DWAROrigin>().FindMarkers();
@@ -774,8 +774,8 @@ namespace SysaVo
                         break;
                     }
                 }
-                i = 0;
-                if (allInVisable && !iscloud && TusdwControl.GetComponent<DWARController>()._sceneConfiguredForVideo)
+                cloudCheckTime = 0;
+                if (allInVisable && !cloudBlocked && TusdwControl.GetComponent<DWARController>()._sceneConfiguredForVideo)
                 {
                     if (isStart)
                     {
@@ -784,7 +784,7 @@ namespace SysaVo
                     }
                 }
             }
-            i += Time.deltaTime;
+            cloudCheckTime += Time.deltaTime;
         }
         #region UI
         private Rect showGUIErrorDialogWinRect = new Rect(0, 0, 320, 240);
